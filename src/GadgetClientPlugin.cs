@@ -1,6 +1,6 @@
 using KMB.Communication;
 using KMB.Remoting.Message;
-using KMB.UserControls;
+using Client = ENVIS.Online.Client;
 using System;
 using ENVIS.Model;
 using ENVIS.Model.DTOs;

@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Timers;
 using System.Xml.Serialization;
-using DevExpress.XtraEditors;
 using ENVIS.Facade;
 using ENVIS.Model;
 using ENVIS.Online;
@@ -2308,45 +2307,7 @@ namespace EOnlineGadgets.eplug
                        false);
 
 
-                object ee = null;
-                SmpArchiveMainDB previous = null;
-                // This starting value is so large that the first gap can never exceed ten times
-                // it.
-                Double lastspace = 1.6342664862384688E+307;
-                foreach (SmpArchiveMainDB tmp in collOfElements)
-                {
-                    bool xc = IsSpace(previous, tmp, true, ref lastspace);
-                    object var = new object();
-                    // Name is expected as "member.submember". The first part selects a member of
-                    // the archive record, and the second selects the value inside it.
-                    ee = tmp.GetMemberValue(Name.Split('.')[0]);
-
-                    if (ee is SmpArchiveMainPsumDB)
-                    {
-                        if (Name.Split('.')[1] == "p1C")
-                            var = ((SmpArchiveMainPsumDB)ee).p1C;
-                        else if (Name.Split('.')[1] == "p2C")
-                            var = ((SmpArchiveMainPsumDB)ee).p2C;
-                        else if (Name.Split('.')[1] == "p3C")
-                            var = ((SmpArchiveMainPsumDB)ee).p3C;
-                        else if (Name.Split('.')[1] == "p4C")
-                            var = ((SmpArchiveMainPsumDB)ee).p4C;
-                        else if (Name.Split('.')[1] == "p3PC")
-                            var = ((SmpArchiveMainPsumDB)ee).p3PC;
-                    }
-                    else if (ee is XPLiteObject)
-                    {
-                        var = ((XPLiteObject)ee).GetMemberValue(Name.Split('.')[1]);
-                    }
-                    // Adds a NaN point at the previous record's time, so the curve breaks across
-                    // the gap instead of bridging it.
-                    if (xc)
-                        r.Add((double)new XDate(((SmpSimonMainDBBase)previous).key.Time), double.NaN);
-                    if (var is float)
-                        r.Add((double)new XDate(tmp.key.Time), (float)var);
-                    previous = tmp;
-                }
-                previous = null;
+                AddRows(collOfElements, Name, r);
                 collOfElements.Dispose();
             }
             catch(Exception ex)
@@ -2354,6 +2315,52 @@ namespace EOnlineGadgets.eplug
                 ServiceLog.Error(ex);
             }
             return r;
+        }
+
+        /// <summary>
+        /// Adds the rows' values named by Name to r, with a NaN break at each gap.
+        /// </summary>
+        private void AddRows(System.Collections.IEnumerable rows, string Name, PointPairList r)
+        {
+            object ee = null;
+            SmpArchiveMainDB previous = null;
+            // This starting value is so large that the first gap can never exceed ten times
+            // it.
+            Double lastspace = 1.6342664862384688E+307;
+            foreach (SmpArchiveMainDB tmp in rows)
+            {
+                bool xc = IsSpace(previous, tmp, true, ref lastspace);
+                object var = new object();
+                // Name is expected as "member.submember". The first part selects a member of
+                // the archive record, and the second selects the value inside it.
+                ee = tmp.GetMemberValue(Name.Split('.')[0]);
+
+                if (ee is SmpArchiveMainPsumDB)
+                {
+                    if (Name.Split('.')[1] == "p1C")
+                        var = ((SmpArchiveMainPsumDB)ee).p1C;
+                    else if (Name.Split('.')[1] == "p2C")
+                        var = ((SmpArchiveMainPsumDB)ee).p2C;
+                    else if (Name.Split('.')[1] == "p3C")
+                        var = ((SmpArchiveMainPsumDB)ee).p3C;
+                    else if (Name.Split('.')[1] == "p4C")
+                        var = ((SmpArchiveMainPsumDB)ee).p4C;
+                    else if (Name.Split('.')[1] == "p3PC")
+                        var = ((SmpArchiveMainPsumDB)ee).p3PC;
+                }
+                else if (ee is XPLiteObject)
+                {
+                    var = ((XPLiteObject)ee).GetMemberValue(Name.Split('.')[1]);
+                }
+                // Adds a NaN point at the previous record's time, so the curve breaks across
+                // the gap instead of bridging it.
+                if (xc)
+                    r.Add((double)new XDate(((SmpSimonMainDBBase)previous).key.Time), double.NaN);
+                if (var is float)
+                    r.Add((double)new XDate(tmp.key.Time), (float)var);
+                previous = tmp;
+            }
+            previous = null;
         }
 
 #endregion
