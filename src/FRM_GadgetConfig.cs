@@ -153,6 +153,7 @@ namespace EOnlineGadgets.eplug
                 AddSlot(graphsDB, i, d == null ? "" : string.Format(" ({0} min)", d.Range), d == null ? null : d.List);
             }
             slotsTree.ExpandAll();
+            graphs.EnsureVisible();
             slotsTree.EndUpdate();
         }
 

@@ -1471,7 +1471,6 @@ namespace EOnlineGadgets.eplug
                 double XDateMax = -1;
                 bool xt = false;
 
-                if (alarmdev.Count == 0) return;
                 
                 Dictionary<int, List<AlarmDev>> dsa = new Dictionary<int, List<AlarmDev>>();
                 foreach(AlarmDev ss in alarmdev)
@@ -1981,7 +1980,6 @@ namespace EOnlineGadgets.eplug
                 PointPairList mddd = null;
 
                 int clrC = 0;
-                if (alarmdev.Count == 0) return;
                 Dictionary<ToDB, List<Gadget_GraphConfigDB_Descr>> dsa = new Dictionary<ToDB, List<Gadget_GraphConfigDB_Descr>>();
                 foreach (Gadget_GraphConfigDB_Descr ss in alarmdev)
                 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using ENVIS.Model;
 using EOnlineGadgets.eplug;
 using KMB.Communication;
@@ -21,6 +22,25 @@ namespace EOnlineGadgets.Tests
                 Assert.True(TestHost.WaitFor(() => TestHost.Get(port, "/ENVISOnline/ActData0.png") != null));
                 Assert.True(host.Service.Stop());
                 Assert.Null(TestHost.Get(port, "/ENVISOnline/ActData0.png"));
+            }
+        }
+
+        [Fact]
+        public void AGraphSlotEmptiedBySetShowsTheEmptyImageAgain()
+        {
+            int port = TestHost.FreePort();
+            using (TestHost host = new TestHost(TestHost.TwoDevices((ushort)port)))
+            {
+                host.Service.Start();
+                byte[] empty = null;
+                Assert.True(TestHost.WaitFor(() => (empty = TestHost.Get(port, "/ENVISOnline/GraphData1.png")) != null));
+                Assert.True(TestHost.WaitFor(() => !TestHost.Get(port, "/ENVISOnline/GraphData0.png").SequenceEqual(empty)));
+                host.Service.ProcessMessage(TestHost.Request("GADGET_GET"), true, false);
+                Msg set = host.Sent[0];
+                set.hd.Req = "GADGET_SET";
+                set.bd.Gadget_GraphConfigArray[0].List.Clear();
+                host.Service.ProcessMessage(set, false, false);
+                Assert.True(TestHost.WaitFor(() => TestHost.Get(port, "/ENVISOnline/GraphData0.png").SequenceEqual(empty)));
             }
         }
 
