@@ -125,18 +125,19 @@ namespace ENVIS.Model
 
         public SmpArcConfigDB[] GetAllArcConfigs(SmpMeasNameDB measurement)
         {
-            return new List<SmpArcConfigDB>(Configs(measurement).Values).ToArray();
+            return new List<SmpArcConfigDB>(Configs(DefaultSession.ReadRows(), measurement).Values).ToArray();
         }
 
         /// <summary>The measurement's rows in the range, oldest first; rows of one configuration share its object.</summary>
         public RowCollection GetRows(SmpMeasNameDB measurement, ArchDescriptionDB archive, DateRange range, Session session, int top, bool descending)
         {
-            Dictionary<int, SmpArcConfigDB> configs = Configs(measurement);
+            List<string[]> lines = session.ReadRows();
+            Dictionary<int, SmpArcConfigDB> configs = Configs(lines, measurement);
             List<KmbStructure> rows = new List<KmbStructure>();
-            foreach (string[] r in session.ReadRows())
+            foreach (string[] r in lines)
             {
-                SmpArchiveMainDB row = ArchiveRow.TryParse(r);
                 if (r[0] != measurement.objekt || r[1] != measurement.measName) continue;
+                SmpArchiveMainDB row = ArchiveRow.TryParse(r);
                 if (row.key.Time < range.DateMin || row.key.Time > range.DateMax) continue;
                 row.conf = configs[int.Parse(r[3], CultureInfo.InvariantCulture)];
                 rows.Add(row);
@@ -147,10 +148,10 @@ namespace ENVIS.Model
             return new RowCollection(rows);
         }
 
-        private Dictionary<int, SmpArcConfigDB> Configs(SmpMeasNameDB measurement)
+        private static Dictionary<int, SmpArcConfigDB> Configs(List<string[]> lines, SmpMeasNameDB measurement)
         {
             Dictionary<int, SmpArcConfigDB> configs = new Dictionary<int, SmpArcConfigDB>();
-            foreach (string[] r in DefaultSession.ReadRows())
+            foreach (string[] r in lines)
             {
                 int interval = int.Parse(r[3], CultureInfo.InvariantCulture);
                 if (r[0] == measurement.objekt && r[1] == measurement.measName && !configs.ContainsKey(interval))
