@@ -230,7 +230,7 @@ namespace EOnlineGadgets.eplug
                     {
                         tmr.AutoReset = false;
                         tmr.Interval = interval;
-                        // Each successful Start adds the handler again.
+                        tmr.Elapsed -= new System.Timers.ElapsedEventHandler(tmr_Elapsed);
                         tmr.Elapsed += new System.Timers.ElapsedEventHandler(tmr_Elapsed);
                         tmr.Enabled = true;
                     }
@@ -694,6 +694,8 @@ namespace EOnlineGadgets.eplug
                         ServiceLog.Debug("Unsupported request: " + request);
                         break;
                 }
+                // The image is a copy made for this request.
+                if (b != null) b.Dispose();
                 // Unknown paths and application launches return an empty stream.
                 return ms;
             }
@@ -823,6 +825,8 @@ namespace EOnlineGadgets.eplug
                         {
                             if(!xatgs.ContainsKey(classlist[i]))
                             {
+                                if (iDS[classlist[i]] != null && iDS[classlist[i]].DefaultSession != null)
+                                    iDS[classlist[i]].DefaultSession.Dispose();
                                 iDS.Remove(classlist[i]);
                             }
                         }
@@ -886,7 +890,7 @@ namespace EOnlineGadgets.eplug
                             // rest get the current device ID.
                             ReasignInstruments(gg.GraphConfig[i].List);
                             GG[i] = gg.GraphConfig[i];
-                            if (gg.GraphConfig[i].List == null || gg.GraphConfig[i].List.Count == 0) gg.GraphConfig[i] = null;
+                            if (gg.GraphConfig[i].List == null || gg.GraphConfig[i].List.Count == 0) GG[i] = null;
                         }
                     gg.GraphConfig = GG;
                 }
@@ -900,7 +904,7 @@ namespace EOnlineGadgets.eplug
                         {
                             ReasignInstruments(gg.ActDataConfig[i].List);
                             aDC[i] = gg.ActDataConfig[i];
-                            if (gg.ActDataConfig[i].List == null || gg.ActDataConfig[i].List.Count == 0) gg.ActDataConfig[i] = null;
+                            if (gg.ActDataConfig[i].List == null || gg.ActDataConfig[i].List.Count == 0) aDC[i] = null;
                         }
                     gg.ActDataConfig = aDC;
                 }
@@ -1013,19 +1017,19 @@ namespace EOnlineGadgets.eplug
                 if (GraphConfig != null)
                     for (int s = 0; s < GraphConfig.Length; s++)
                         if (GraphConfig[s] != null && GraphConfig[s].List != null)
-                            for (int i = 0; i < GraphConfig[s].List.Count; i++, i++)
+                            for (int i = 0; i < GraphConfig[s].List.Count; i++)
                             {
                                 int k = Main.DevList.GetDevID(GraphConfig[s].List[i].DevUrl);
-                                if (k == 0) GraphConfig[s].List.RemoveAt(i);
+                                if (k == 0) GraphConfig[s].List.RemoveAt(i--);
                                 else GraphConfig[s].List[i].DevID = k;
                             }
                 if (ActDataConfig != null)
                     for (int s = 0; s < ActDataConfig.Length; s++)
                         if (ActDataConfig[s] != null && ActDataConfig[s].List != null)
-                            for (int i = 0; i < ActDataConfig[s].List.Count; i++, i++)
+                            for (int i = 0; i < ActDataConfig[s].List.Count; i++)
                             {
                                 int k = Main.DevList.GetDevID(ActDataConfig[s].List[i].DevUrl);
-                                if (k == 0) ActDataConfig[s].List.RemoveAt(i);
+                                if (k == 0) ActDataConfig[s].List.RemoveAt(i--);
                                 else ActDataConfig[s].List[i].DevID = k;
                             }
             }
@@ -1149,11 +1153,14 @@ namespace EOnlineGadgets.eplug
         {
             Bitmap r = null;
             #region v service
-            // A missing image yields a fresh copy of the default, so the shared default is never
-            // handed out.
-            if (ActDataArray[type] == null)
-                r = (Bitmap)DefaultActDataBMP.Clone();
-            else r = ActDataArray[type];
+            // Each request gets a copy of its slot's image, or of the default when the slot has
+            // none, so the timer can replace the shared images while the copy is saved.
+            lock (ZamekSetting)
+            {
+                if (ActDataArray[type] == null)
+                    r = (Bitmap)DefaultActDataBMP.Clone();
+                else r = (Bitmap)ActDataArray[type].Clone();
+            }
             #endregion
             return r;
         }
@@ -1214,13 +1221,11 @@ namespace EOnlineGadgets.eplug
                     Dictionary<int, List<AlarmDev>> dsa = new Dictionary<int, List<AlarmDev>>();
                     foreach (AlarmDev ss in alarmdev)
                     {
-                        if (!dsa.ContainsKey(ss.DevID))
-                        {
-                            int id= ss.DevID;
-                            if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
+                        int id= ss.DevID;
+                        if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
+                        if (!dsa.ContainsKey(id))
                             dsa.Add(id, new List<AlarmDev>());
-                        }
-                        dsa[ss.DevID].Add(ss);
+                        dsa[id].Add(ss);
                     }
 
                     foreach (KeyValuePair<int, List<AlarmDev>> asubelement in dsa)
@@ -1367,12 +1372,15 @@ namespace EOnlineGadgets.eplug
                         }
                     }
                     // The previous image in this slot is disposed before the new one replaces it.
-                    if (ActDataArray[typeID] != null)
+                    lock (ZamekSetting)
                     {
-                        ActDataArray[typeID].Dispose();
-                        ActDataArray[typeID] = null;
+                        if (ActDataArray[typeID] != null)
+                        {
+                            ActDataArray[typeID].Dispose();
+                            ActDataArray[typeID] = null;
+                        }
+                        ActDataArray[typeID] = PocetBitmap;
                     }
-                    ActDataArray[typeID] = PocetBitmap;
 
                 }
             }
@@ -1438,7 +1446,7 @@ namespace EOnlineGadgets.eplug
                 {
                     r = (Bitmap)DefaultGraphBMP.Clone();
                 }
-                else r = GraphDataArray[type];
+                else r = (Bitmap)GraphDataArray[type].Clone();
             }
             return r;
         }
@@ -1475,14 +1483,11 @@ namespace EOnlineGadgets.eplug
                 Dictionary<int, List<AlarmDev>> dsa = new Dictionary<int, List<AlarmDev>>();
                 foreach(AlarmDev ss in alarmdev)
                 {
-                    if (!dsa.ContainsKey(ss.DevID))
-                    {
-                        int id= ss.DevID;
-                        if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
-                        
+                    int id= ss.DevID;
+                    if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
+                    if (!dsa.ContainsKey(id))
                         dsa.Add(id, new List<AlarmDev>());
-                    }
-                    dsa[ss.DevID].Add(ss);
+                    dsa[id].Add(ss);
                 }
 
                 foreach (KeyValuePair<int, List<AlarmDev>> asubelement in dsa)
@@ -1733,7 +1738,8 @@ namespace EOnlineGadgets.eplug
 
                         DBDataSource ids = null;
                         // A data source and its session are created once per key and then reused
-                        // on later ticks. They are dropped only when Set no longer lists the key.
+                        // on later ticks. They are closed and dropped only when Set no longer lists
+                        // the key.
                         if (iDS[key.Key] == null)
                         {
                             Session az = null;
@@ -1937,11 +1943,11 @@ namespace EOnlineGadgets.eplug
                 if (GraphDBDataArray[type] == null)
                 {
                     ServiceLog.Debug("Setting default DB bitmap (3)");
-                    r2 = DefaultGraphBMP;
+                    r2 = (Bitmap)DefaultGraphBMP.Clone();
                 }
                 else
                 {
-                    r2 = GraphDBDataArray[type];
+                    r2 = (Bitmap)GraphDBDataArray[type].Clone();
                     if (r2 == null)
                     {
                         ServiceLog.Debug("Setting default DB bitmap (4)");
@@ -2626,12 +2632,16 @@ namespace EOnlineGadgets.eplug
 
         private void RemoveAll()
         {
-            GraphConfig = null;
-            GraphConfig = new Gadget_GraphConfig[] { null, null, null, null, null, null, null, null, null, null };
-            ActDataConfig = null;
-            ActDataConfig = new Gadget_ActDataConfig[] { null, null, null, null, null, null, null, null, null, null };
-            GraphConfigDB = null;
-            GraphConfigDB = new Gadget_GraphConfigDB[] { null, null, null, null, null, null, null, null, null, null };
+            lock (ZamekSetting)
+            {
+                GraphConfig = null;
+                GraphConfig = new Gadget_GraphConfig[] { null, null, null, null, null, null, null, null, null, null };
+                ActDataConfig = null;
+                ActDataConfig = new Gadget_ActDataConfig[] { null, null, null, null, null, null, null, null, null, null };
+                GraphConfigDB = null;
+                GraphConfigDB = new Gadget_GraphConfigDB[] { null, null, null, null, null, null, null, null, null, null };
+            }
+            Save();
         }
 
 

@@ -9,7 +9,7 @@ using ENVIS.Model;
 
 namespace DevExpress.Xpo
 {
-    public class Session
+    public class Session : IDisposable
     {
         private readonly string file;
 
@@ -17,6 +17,9 @@ namespace DevExpress.Xpo
         {
             this.file = file;
         }
+
+        /// <summary>Nothing to close: each call opens and closes the database file itself.</summary>
+        public void Dispose() { }
 
         /// <summary>The rows of the database file, read afresh; lines that are no row are skipped.</summary>
         internal List<string[]> ReadRows()

@@ -45,6 +45,28 @@ namespace EOnlineGadgets.Tests
         }
 
         [Fact]
+        public void EntriesSetWithDeviceIdZeroAreDrawnForTheDeviceOfTheirUrl()
+        {
+            int port = TestHost.FreePort();
+            using (TestHost host = new TestHost(TestHost.Config((ushort)port, null, null, null)))
+            {
+                host.Service.Start();
+                Msg set = TestHost.Request("GADGET_SET");
+                set.bd = new MsgBody { GadgetConfig = new GadgetConfig { Port = (ushort)port } };
+                set.bd.Gadget_GraphConfigArray = TestHost.TwoDevices(0).GraphConfig;
+                set.bd.Gadget_ActDataConfigArray = TestHost.TwoDevices(0).ActDataConfig;
+                set.bd.Gadget_GraphConfigArray[0].List.ForEach(a => a.DevID = 0);
+                set.bd.Gadget_ActDataConfigArray[0].List.ForEach(a => a.DevID = 0);
+                host.Service.ProcessMessage(set, false, false);
+                byte[] empty = null;
+                Assert.True(TestHost.WaitFor(() => (empty = TestHost.Get(port, "/ENVISOnline/ActData1.png")) != null));
+                Assert.True(TestHost.WaitFor(() => !TestHost.Get(port, "/ENVISOnline/ActData0.png").SequenceEqual(empty)));
+                empty = TestHost.Get(port, "/ENVISOnline/GraphData1.png");
+                Assert.True(TestHost.WaitFor(() => !TestHost.Get(port, "/ENVISOnline/GraphData0.png").SequenceEqual(empty)));
+            }
+        }
+
+        [Fact]
         public void SetPortMovesTheListener()
         {
             int port = TestHost.FreePort(), next = TestHost.FreePort();
@@ -151,6 +173,10 @@ namespace EOnlineGadgets.Tests
                 host.Service.ProcessMessage(TestHost.Request("GADGET_REMOVEALL"), false, false);
                 Assert.All(host.Service.GetGraphConfig(), Assert.Null);
                 Assert.False(host.Service.Exists(2));
+                GadgetsServicePlugin reloaded = new GadgetsServicePlugin();
+                reloaded.SetMainThread(new ENVIS.Online.ServiceMainThread(host.Folder));
+                reloaded.Load();
+                Assert.False(reloaded.Exists(2));
             }
         }
 
