@@ -51,10 +51,9 @@ namespace EOnlineGadgets.Tests
             using (TestHost host = new TestHost(TestHost.Config((ushort)port, null, null, null)))
             {
                 host.Service.Start();
+                GadgetConfig config = TestHost.TwoDevices((ushort)port);
                 Msg set = TestHost.Request("GADGET_SET");
-                set.bd = new MsgBody { GadgetConfig = new GadgetConfig { Port = (ushort)port } };
-                set.bd.Gadget_GraphConfigArray = TestHost.TwoDevices(0).GraphConfig;
-                set.bd.Gadget_ActDataConfigArray = TestHost.TwoDevices(0).ActDataConfig;
+                set.bd = new MsgBody { GadgetConfig = config, Gadget_GraphConfigArray = config.GraphConfig, Gadget_ActDataConfigArray = config.ActDataConfig };
                 set.bd.Gadget_GraphConfigArray[0].List.ForEach(a => a.DevID = 0);
                 set.bd.Gadget_ActDataConfigArray[0].List.ForEach(a => a.DevID = 0);
                 host.Service.ProcessMessage(set, false, false);
@@ -105,9 +104,7 @@ namespace EOnlineGadgets.Tests
                 host.Service.Stop();
 
                 // A service started anew on the same folder reads the saved settings back.
-                GadgetsServicePlugin reloaded = new GadgetsServicePlugin();
-                reloaded.SetMainThread(new ENVIS.Online.ServiceMainThread(host.Folder));
-                reloaded.Load();
+                GadgetsServicePlugin reloaded = host.LoadedAnew();
                 Assert.Equal(9001, reloaded.GetPort());
                 Assert.Equal("U1", reloaded.GetActDataConfig()[4].List[0].Data);
                 Assert.Equal(2, reloaded.GetGraphConfig()[0].List.Count);
@@ -173,10 +170,7 @@ namespace EOnlineGadgets.Tests
                 host.Service.ProcessMessage(TestHost.Request("GADGET_REMOVEALL"), false, false);
                 Assert.All(host.Service.GetGraphConfig(), Assert.Null);
                 Assert.False(host.Service.Exists(2));
-                GadgetsServicePlugin reloaded = new GadgetsServicePlugin();
-                reloaded.SetMainThread(new ENVIS.Online.ServiceMainThread(host.Folder));
-                reloaded.Load();
-                Assert.False(reloaded.Exists(2));
+                Assert.False(host.LoadedAnew().Exists(2));
             }
         }
 

@@ -43,6 +43,15 @@ namespace EOnlineGadgets.Tests
             Service.Load();
         }
 
+        /// <summary>A service started anew on the same folder, after its Load.</summary>
+        public GadgetsServicePlugin LoadedAnew()
+        {
+            GadgetsServicePlugin s = new GadgetsServicePlugin();
+            s.SetMainThread(new ServiceMainThread(Folder));
+            s.Load();
+            return s;
+        }
+
         public static AlarmDev Entry(int id, string url, string data)
         {
             return new AlarmDev { DevID = id, DevUrl = url, Data = data };
