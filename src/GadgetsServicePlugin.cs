@@ -939,8 +939,7 @@ namespace EOnlineGadgets.eplug
             int i = 0;
             while (i < list.Count)
             {
-                int k = 0;
-                k = Main.DevList.GetDevID(list[i].DevUrl);
+                int k = Main.DevList.GetDevID(list[i].DevUrl);
                 // On removal the index stays put, because the next entry shifts into it.
                 if (k == 0) list.RemoveAt(i);
                 else
@@ -1107,12 +1106,10 @@ namespace EOnlineGadgets.eplug
                 DefaultGraphBMP = new Bitmap(300, 200);
                 Graphics g = Graphics.FromImage(DefaultGraphBMP);
 
-                using (SolidBrush solidBrush2 = new SolidBrush(Color.FromArgb(20, 20, 20)))
+                using (SolidBrush solidBrush2 = new SolidBrush(Default_bkg))
                 {
                     g.FillRectangle(solidBrush2, 0, 0, 300, 200);
-                    System.Drawing.StringFormat StringFormat1 = new System.Drawing.StringFormat();
-                    StringFormat1.Alignment = System.Drawing.StringAlignment.Far;
-                    g.DrawRectangle(new Pen(Color.White, 1), 5, 5, 290, 190);
+                    g.DrawRectangle(new Pen(Default_lns, 1), 5, 5, 290, 190);
                     g.DrawString("No Data for Graph", new System.Drawing.Font("Arial", 16), Brushes.White, 60, 90);
                 }
 
@@ -1121,12 +1118,10 @@ namespace EOnlineGadgets.eplug
                 DefaultActDataBMP = new Bitmap(300, 200);
                 g = Graphics.FromImage(DefaultActDataBMP);
 
-                using (SolidBrush tiova = new SolidBrush(Color.FromArgb(117, 144, 22)))
-                using (SolidBrush solidBrush2 = new SolidBrush(Color.FromArgb(55, 68, 50)))
+                using (SolidBrush backgroundBrush = new SolidBrush(DefaultAct_bkg))
+                using (SolidBrush solidBrush2 = new SolidBrush(DefaultAct_lns))
                 {
-                    g.FillRectangle(tiova, 0, 0, 300, 200);
-                    System.Drawing.StringFormat StringFormat1 = new System.Drawing.StringFormat();
-                    StringFormat1.Alignment = System.Drawing.StringAlignment.Far;
+                    g.FillRectangle(backgroundBrush, 0, 0, 300, 200);
                     g.DrawString("No Actual Data", new System.Drawing.Font("Arial", 16), solidBrush2, 70, 90);
                 }
 
@@ -1193,8 +1188,6 @@ namespace EOnlineGadgets.eplug
                 if (lns.IsEmpty || lns.ToArgb() == 0) lns = DefaultAct_lns;
                 if (bkg.IsEmpty || bkg.ToArgb() == 0) bkg = DefaultAct_bkg;
 
-                Color lns2 = lns;
-                Color bkg2 = bkg;
                 // Inner shade is 15 darker per channel, clamped at 0. For example, (117,144,22)
                 // becomes (102,129,7).
                 Color shBright=Color.FromArgb( bkg.R - 15 > 0 ? bkg.R - 15 : 0, bkg.G - 15 > 0 ? bkg.G - 15 : 0, bkg.B - 15 > 0 ? bkg.B - 15 : 0);
@@ -1230,11 +1223,8 @@ namespace EOnlineGadgets.eplug
 
                     foreach (KeyValuePair<int, List<AlarmDev>> asubelement in dsa)
                     {
-                        List<InfoDataMB> e2;
                         int typedev = asubelement.Key;
-
-                        e2 = null;
-                        e2 =Main.ActData.GetData(typedev, reload);
+                        List<InfoDataMB> e2 = Main.ActData.GetData(typedev, reload);
                         string c3="";
                         InfoDataMB xs=null;
                         Int32 ord=0;
@@ -1463,9 +1453,6 @@ namespace EOnlineGadgets.eplug
         {
             try
             {
-                string aa = "";
-                string bb = "";
-                string cc = "";
                 string name = "Legenda";
                 if (lns.IsEmpty || lns.ToArgb() == 0) lns = Default_lns;
                 if (bkg.IsEmpty || bkg.ToArgb() == 0) bkg = Default_bkg;
@@ -1473,10 +1460,9 @@ namespace EOnlineGadgets.eplug
                 Color lns2 = lns;
                 Color bkg2 = bkg;
 
-                GraphPane myPane = new GraphPane(new RectangleF(0, 0, width, height), aa, bb, cc);
+                GraphPane myPane = new GraphPane(new RectangleF(0, 0, width, height), "", "", "");
 
                 int clrC = 0;
-                double XDateMax = -1;
                 bool xt = false;
 
                 
@@ -1494,17 +1480,13 @@ namespace EOnlineGadgets.eplug
                 {
 
                     int typedev = asubelement.Key;
-                    List<ActualDataStructure> e2 = null;
-                    e2 = Main.ActData.ActDataList(typedev, range);
+                    List<ActualDataStructure> e2 = Main.ActData.ActDataList(typedev, range);
                     
                     foreach (AlarmDev pp in asubelement.Value)
                     {
                         PointPairList sea = new PointPairList();
                         if (e2 != null && e2.Count>0)
                         {
-                            // The newest sample's time is taken from the last list entry.
-                            XDate kln = new XDate(e2[e2.Count-1].LastUpdateTime.ToUniversalTime());
-                            XDateMax = kln.XLDate > XDateMax ? kln.XLDate : XDateMax;
                             foreach (ActualDataStructure aaa in e2)
                             {
                                 float f = float.NaN;
@@ -1515,18 +1497,18 @@ namespace EOnlineGadgets.eplug
                                     if (f != float.NaN)
                                     {
                                         XDate x = new XDate(aaa.LastUpdateTime.ToUniversalTime());
-                                        sea.Add((double)x, (double)f);
+                                        sea.Add(x, f);
                                     }
                                     else
                                     {
                                         XDate x = new XDate(aaa.LastUpdateTime.ToUniversalTime());
-                                        sea.Add((double)x, Double.NaN);
+                                        sea.Add(x, Double.NaN);
                                     }
                                 }
                                 else
                                 {
                                     XDate x = new XDate(aaa.LastUpdateTime.ToUniversalTime());
-                                    sea.Add((double)x, Double.NaN);
+                                    sea.Add(x, Double.NaN);
                                 }
 
                             }
@@ -1604,9 +1586,9 @@ namespace EOnlineGadgets.eplug
                     myPane.XAxis.Scale.MaxAuto = false;
                     myPane.XAxis.Scale.MaxGrace = 0.0;
                     myPane.XAxis.Scale.MinGrace = 0.0;
-                    myPane.XAxis.Scale.Max = (double)new XDate(DateTime.Now.ToUniversalTime()); ;
+                    myPane.XAxis.Scale.Max = new XDate(DateTime.Now.ToUniversalTime());
                     // The X axis always spans the last range minutes up to now, in UTC.
-                    myPane.XAxis.Scale.Min = (double)new XDate(DateTime.Now.ToUniversalTime().AddMinutes(-range));
+                    myPane.XAxis.Scale.Min = new XDate(DateTime.Now.ToUniversalTime().AddMinutes(-range));
 
 
                     myPane.IsFontsScaled = false;
@@ -1631,11 +1613,10 @@ namespace EOnlineGadgets.eplug
                             GraphDataArray[type] = null;
                         }
                         GraphDataArray[type] = myPane.GetImage((int)width, (int)height, 2400, true);
-                        PixelFormat extu2 = GraphDataArray[type].PixelFormat;
                         string rangeText = GetTimeRangeString(range);
 
                         string str = string.Format("Act {0} - {1}", type + 1, rangeText);
-                        using (Font fn = new Font("Arial", (float)0.3))
+                        using (Font fn = new Font("Arial", 0.3f))
                         using (Graphics aaaaxx = Graphics.FromImage(GraphDataArray[type]))
                         using (SolidBrush SB = new SolidBrush(lns2))
                         {
@@ -1742,9 +1723,8 @@ namespace EOnlineGadgets.eplug
                         // the key.
                         if (iDS[key.Key] == null)
                         {
-                            Session az = null;
                             EDownloadResul res = EDownloadResul.otherError;
-                            az = ENVIS.Business.ServiceBll.serviceBll.CreateSession(dbn[key.Key].SQLServerName, dbn[key.Key].DBName, dbn[key.Key].UserID, dbn[key.Key].PasswordD, ref res);
+                            Session az = ENVIS.Business.ServiceBll.serviceBll.CreateSession(dbn[key.Key].SQLServerName, dbn[key.Key].DBName, dbn[key.Key].UserID, dbn[key.Key].PasswordD, ref res);
 
                             ids = new DBDataSource(az);
                             ids.Init(null);
@@ -1797,8 +1777,7 @@ namespace EOnlineGadgets.eplug
                         if (niceman == null) continue;
 
 
-                        ArchDescriptionDB archDescr = null;
-                        archDescr = GetArchiveDescription(niceman.identifyDB);
+                        ArchDescriptionDB archDescr = GetArchiveDescription(niceman.identifyDB);
 
                         String Name = dbn[key.Key].ToString() + lns[key.Key].ToString();
                         if (!dataDB.ContainsKey(Name))
@@ -1968,9 +1947,6 @@ namespace EOnlineGadgets.eplug
         }
         public void DrawGraphDB(int range, List<Gadget_GraphConfigDB_Descr> alarmdev, float width, float height, int type, Color bkg, Color lns)
         {
-            string aa = "";
-            string bb = "";
-            string cc = "";
             string name = "Legenda";
 
             if (lns.IsEmpty || lns.ToArgb() == 0) lns = Default_lns;
@@ -1982,7 +1958,7 @@ namespace EOnlineGadgets.eplug
             try
             {
 
-                GraphPane myPane = new GraphPane(new RectangleF(0, 0, width, height), aa, bb, cc);
+                GraphPane myPane = new GraphPane(new RectangleF(0, 0, width, height), "", "", "");
                 PointPairList mddd = null;
 
                 int clrC = 0;
@@ -2063,8 +2039,8 @@ namespace EOnlineGadgets.eplug
                     myPane.XAxis.Scale.MaxAuto = false;
                     myPane.XAxis.Scale.MaxGrace = 0.0;
                     myPane.XAxis.Scale.MinGrace = 0.0;
-                    myPane.XAxis.Scale.Max = (double)new XDate(DateTime.Now.ToUniversalTime()); ;
-                    myPane.XAxis.Scale.Min = (double)new XDate(DateTime.Now.ToUniversalTime().AddMinutes(-range));
+                    myPane.XAxis.Scale.Max = new XDate(DateTime.Now.ToUniversalTime());
+                    myPane.XAxis.Scale.Min = new XDate(DateTime.Now.ToUniversalTime().AddMinutes(-range));
 
                     myPane.IsFontsScaled = false;
                     myPane.Legend.Border.IsVisible = false;
@@ -2095,7 +2071,7 @@ namespace EOnlineGadgets.eplug
                         string rangeText = GetTimeRangeString(range);
 
                         string str = string.Format("DB {0} - {1}", type + 1, rangeText);
-                        using (Font fn = new Font("Arial", (float)0.3))
+                        using (Font fn = new Font("Arial", 0.3f))
                         using (Graphics aaaaxx = Graphics.FromImage(GraphDBDataArray[type]))
                         using (SolidBrush SB = new SolidBrush(lns2))
                         {
@@ -2245,8 +2221,6 @@ namespace EOnlineGadgets.eplug
 
                     lastspace = (dt - ddt).TotalMilliseconds;
 
-                    TimeSpan ass = new TimeSpan(0, 0, 0, 0, (int)lastspace);
-
                     return false;
                 }
                 else
@@ -2359,9 +2333,9 @@ namespace EOnlineGadgets.eplug
                 // Adds a NaN point at the previous record's time, so the curve breaks across
                 // the gap instead of bridging it.
                 if (xc)
-                    r.Add((double)new XDate(((SmpSimonMainDBBase)previous).key.Time), double.NaN);
+                    r.Add(new XDate(((SmpSimonMainDBBase)previous).key.Time), double.NaN);
                 if (var is float)
-                    r.Add((double)new XDate(tmp.key.Time), (float)var);
+                    r.Add(new XDate(tmp.key.Time), (float)var);
                 previous = tmp;
             }
             previous = null;
@@ -2634,11 +2608,8 @@ namespace EOnlineGadgets.eplug
         {
             lock (ZamekSetting)
             {
-                GraphConfig = null;
                 GraphConfig = new Gadget_GraphConfig[] { null, null, null, null, null, null, null, null, null, null };
-                ActDataConfig = null;
                 ActDataConfig = new Gadget_ActDataConfig[] { null, null, null, null, null, null, null, null, null, null };
-                GraphConfigDB = null;
                 GraphConfigDB = new Gadget_GraphConfigDB[] { null, null, null, null, null, null, null, null, null, null };
             }
             Save();
