@@ -48,7 +48,7 @@ namespace EOnlineGadgets.eplug
         private System.Timers.Timer tmr = new System.Timers.Timer();
         private int ErrorCounter_AccessDenied = 0;
         private int ErrorCounter_Exception = 0;
-        private int ErrorCoounter_ObjectDisposed = 0;
+        private int ErrorCounter_ObjectDisposed = 0;
         private int Counter = 0;
         private bool _isCommWithDevicesEnabled;
         private List<Color> clr = new List<Color>();
@@ -61,7 +61,7 @@ namespace EOnlineGadgets.eplug
         private void ResetErrorCounters()
         {
             ErrorCounter_AccessDenied = 0;
-            ErrorCoounter_ObjectDisposed = 0;
+            ErrorCounter_ObjectDisposed = 0;
             ErrorCounter_Exception = 0;
         }
 
@@ -433,13 +433,13 @@ namespace EOnlineGadgets.eplug
                     // Gives up after 30 disposed-object failures in a row. Otherwise it waits 5 s
                     // and makes a fresh listener without a prefix, which the next pass adds and
                     // starts.
-                    if (ErrorCoounter_ObjectDisposed >= 30)
+                    if (ErrorCounter_ObjectDisposed >= 30)
                     {
                         KeepListening = false;
-                        ServiceLog.Error(string.Format("Unresolvable error with httplistener occured {0}x in row. Gadget service will be disabled now", ErrorCoounter_ObjectDisposed));
+                        ServiceLog.Error(string.Format("Unresolvable error with httplistener occured {0}x in row. Gadget service will be disabled now", ErrorCounter_ObjectDisposed));
                         return;
                     }
-                    ErrorCoounter_ObjectDisposed++;
+                    ErrorCounter_ObjectDisposed++;
                     Thread.Sleep(5000);
                     listener = new HttpListener();
                 }
@@ -799,21 +799,21 @@ namespace EOnlineGadgets.eplug
                 else
                 {
                     //Smazat existujicich DataSourcu, ktere neexistuji v novem nastaveni
-                    Dictionary<string,ToDB> xatgs=new Dictionary<string,ToDB>();
+                    Dictionary<string,ToDB> newSourceKeys=new Dictionary<string,ToDB>();
                     foreach (Gadget_GraphConfigDB key in Mes.bd.Gadget_GraphConfigDBArray)
                     {
                         if (key == null) continue;
                         if (key.List == null) continue;
-                        foreach (Gadget_GraphConfigDB_Descr ktg in key.List)
+                        foreach (Gadget_GraphConfigDB_Descr descr in key.List)
                         {
-                            if (ktg == null) continue;
+                            if (descr == null) continue;
                             // Builds the set of source keys named in the new DB settings. Cached
                             // data sources missing from it are removed.
-                            string Name=ktg.DB.ToString() + ktg.MnameObject.ToString();
-                            if(!xatgs.ContainsKey(Name))
+                            string Name=descr.DB.ToString() + descr.MnameObject.ToString();
+                            if(!newSourceKeys.ContainsKey(Name))
                             {
-                                xatgs.Add(Name,null);
-                                xatgs[Name]=new ToDB(ktg.DB.SQLServerName,ktg.DB.DBName,ktg.DB.UserID,ktg.DB.PasswordD);
+                                newSourceKeys.Add(Name,null);
+                                newSourceKeys[Name]=new ToDB(descr.DB.SQLServerName,descr.DB.DBName,descr.DB.UserID,descr.DB.PasswordD);
                             }
                         }
                     }
@@ -823,7 +823,7 @@ namespace EOnlineGadgets.eplug
                         classlist.AddRange(iDS.Keys);
                         for(int i=0;i<classlist.Count;i++)
                         {
-                            if(!xatgs.ContainsKey(classlist[i]))
+                            if(!newSourceKeys.ContainsKey(classlist[i]))
                             {
                                 if (iDS[classlist[i]] != null && iDS[classlist[i]].DefaultSession != null)
                                     iDS[classlist[i]].DefaultSession.Dispose();
@@ -1190,7 +1190,7 @@ namespace EOnlineGadgets.eplug
 
                 // Inner shade is 15 darker per channel, clamped at 0. For example, (117,144,22)
                 // becomes (102,129,7).
-                Color shBright=Color.FromArgb( bkg.R - 15 > 0 ? bkg.R - 15 : 0, bkg.G - 15 > 0 ? bkg.G - 15 : 0, bkg.B - 15 > 0 ? bkg.B - 15 : 0);
+                Color innerShade=Color.FromArgb( bkg.R - 15 > 0 ? bkg.R - 15 : 0, bkg.G - 15 > 0 ? bkg.G - 15 : 0, bkg.B - 15 > 0 ? bkg.B - 15 : 0);
 
                 string name = "";
                 string Velicina = "";
@@ -1199,50 +1199,50 @@ namespace EOnlineGadgets.eplug
 
                 using (Graphics g = Graphics.FromImage(PocetBitmap))
                 {
-                    // Each value row moves the value, quantity and unit text down by dc (42 px).
-                    float c = -5;
-                    float dc = 42;
-                    float f3d = 218;
-                    float f3d2 = 214;
-                    float f3x = 5;
-                    float f3x2 = 24;
-                    float f3q = 8;
-                    float f3w = 176;
+                    // Each value row moves the value, quantity and unit text down by rowHeight (42 px).
+                    float valueY = -5;
+                    float rowHeight = 42;
+                    float valueX = 218;
+                    float labelX = 214;
+                    float quantityY = 5;
+                    float unitY = 24;
+                    float nameX = 8;
+                    float nameY = 176;
 
-                    bool dr = true;
+                    bool paintBackground = true;
 
-                    Dictionary<int, List<AlarmDev>> dsa = new Dictionary<int, List<AlarmDev>>();
+                    Dictionary<int, List<AlarmDev>> groups = new Dictionary<int, List<AlarmDev>>();
                     foreach (AlarmDev ss in alarmdev)
                     {
                         int id= ss.DevID;
                         if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
-                        if (!dsa.ContainsKey(id))
-                            dsa.Add(id, new List<AlarmDev>());
-                        dsa[id].Add(ss);
+                        if (!groups.ContainsKey(id))
+                            groups.Add(id, new List<AlarmDev>());
+                        groups[id].Add(ss);
                     }
 
-                    foreach (KeyValuePair<int, List<AlarmDev>> asubelement in dsa)
+                    foreach (KeyValuePair<int, List<AlarmDev>> group in groups)
                     {
-                        int typedev = asubelement.Key;
-                        List<InfoDataMB> e2 = Main.ActData.GetData(typedev, reload);
-                        string c3="";
-                        InfoDataMB xs=null;
+                        int devID = group.Key;
+                        List<InfoDataMB> infoData = Main.ActData.GetData(devID, reload);
+                        string valueText="";
+                        InfoDataMB info=null;
                         Int32 ord=0;
 
-                        foreach (AlarmDev pp in asubelement.Value)
+                        foreach (AlarmDev pp in group.Value)
                         {
-                            if (e2 != null)
+                            if (infoData != null)
                             {
                                 float f = -5;
 
-                                xs = KMB.Remoting.Structures.InfoDataMB.GetValue(e2, pp.Data);
-                                if (xs == null)
+                                info = KMB.Remoting.Structures.InfoDataMB.GetValue(infoData, pp.Data);
+                                if (info == null)
                                 {
                                     f = float.NaN;
                                 }
                                 else
                                 {
-                                    f = xs.ActValue;
+                                    f = info.ActValue;
                                 }
                                 CultureInfo Ci = new CultureInfo("en-US");
                                 if (!float.IsNaN(f) && !float.IsNegativeInfinity(f))
@@ -1263,46 +1263,46 @@ namespace EOnlineGadgets.eplug
                                     else ord = 0;
                                     if (Math.Abs(f) < 10)
                                     {
-                                        c3 = string.Format(Ci, "{0:0.000}", f);
+                                        valueText = string.Format(Ci, "{0:0.000}", f);
                                     }
                                     else if (Math.Abs(f) < 100)
                                     {
-                                        c3 = string.Format(Ci, "{0:0.00}", f);
+                                        valueText = string.Format(Ci, "{0:0.00}", f);
                                     }
                                     else if (Math.Abs(f) < 1000)
                                     {
-                                        c3 = string.Format(Ci, "{0:0.0}", f);
+                                        valueText = string.Format(Ci, "{0:0.0}", f);
                                     }
-                                    else c3 = string.Format(Ci, "{0:0}", f);
+                                    else valueText = string.Format(Ci, "{0:0}", f);
                                 }
-                                else c3 = "- - -";
+                                else valueText = "- - -";
                             }
-                            else c3 = "-";
+                            else valueText = "-";
 
-                            string X1 = "";
-                            string X2 = "-";
+                            string unit = "";
+                            string quantity = "-";
 
-                            if (xs != null)
+                            if (info != null)
                             {
-                                X1 = xs.Jednotka;
-                                X2 = xs.Velicina;
+                                unit = info.Jednotka;
+                                quantity = info.Velicina;
                             }
-                            Velicina = X2;
-                            if (!string.IsNullOrEmpty(X1))
+                            Velicina = quantity;
+                            if (!string.IsNullOrEmpty(unit))
                             {
                                 switch (ord)
                                 {
                                     case 1:
-                                        X1 = 'k' + X1;
+                                        unit = 'k' + unit;
                                         break;
                                     case 2:
-                                        X1 = 'M' + X1;
+                                        unit = 'M' + unit;
                                         break;
                                     default:
                                         break;
                                 }
                             }
-                            Jednotka = X1;
+                            Jednotka = unit;
 
                             name = pp.ToShortString();
 
@@ -1310,12 +1310,12 @@ namespace EOnlineGadgets.eplug
                             {
                                 // The background is painted only once per bitmap, before the first
                                 // value, so later rows draw over it.
-                                if (dr)
+                                if (paintBackground)
                                 {
-                                    dr = false;
+                                    paintBackground = false;
 
                                     using (SolidBrush SB1 = new SolidBrush(bkg))
-                                    using (SolidBrush SB2 = new SolidBrush(shBright))
+                                    using (SolidBrush SB2 = new SolidBrush(innerShade))
                                     {
                                         g.FillRectangle(SB1, 0, 0, 300, 200);
                                         g.FillRectangle(SB2, 6, 6, 288, 188);
@@ -1327,22 +1327,22 @@ namespace EOnlineGadgets.eplug
                                 using (Font f3 = new Font("Arial", 11))
                                 using (SolidBrush SB = new SolidBrush(lns))
                                 {
-                                    g.DrawString(Velicina, f1, SB, f3d2, f3x);
-                                    g.DrawString(Jednotka, f1, SB, f3d2, f3x2);
+                                    g.DrawString(Velicina, f1, SB, labelX, quantityY);
+                                    g.DrawString(Jednotka, f1, SB, labelX, unitY);
 
-                                    g.DrawString(c3, f2, SB, f3d, c, new System.Drawing.StringFormat
+                                    g.DrawString(valueText, f2, SB, valueX, valueY, new System.Drawing.StringFormat
                                     {
                                         Alignment = StringAlignment.Far
                                     });
 
-                                    c += dc;
-                                    f3x += dc;
-                                    f3x2 += dc;
-                                    g.DrawString(name, f3, SB, f3q, f3w);
+                                    valueY += rowHeight;
+                                    quantityY += rowHeight;
+                                    unitY += rowHeight;
+                                    g.DrawString(name, f3, SB, nameX, nameY);
 
 
                                 }
-                                dr = false;
+                                paintBackground = false;
                                 #region Licence
                                 VerifyPluginLicense vpl = new VerifyPluginLicense();
                                 if (!vpl.isPluginLicensed(this.GetType()))
@@ -1463,58 +1463,58 @@ namespace EOnlineGadgets.eplug
                 GraphPane myPane = new GraphPane(new RectangleF(0, 0, width, height), "", "", "");
 
                 int clrC = 0;
-                bool xt = false;
+                bool missingIdent = false;
 
                 
-                Dictionary<int, List<AlarmDev>> dsa = new Dictionary<int, List<AlarmDev>>();
+                Dictionary<int, List<AlarmDev>> groups = new Dictionary<int, List<AlarmDev>>();
                 foreach(AlarmDev ss in alarmdev)
                 {
                     int id= ss.DevID;
                     if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
-                    if (!dsa.ContainsKey(id))
-                        dsa.Add(id, new List<AlarmDev>());
-                    dsa[id].Add(ss);
+                    if (!groups.ContainsKey(id))
+                        groups.Add(id, new List<AlarmDev>());
+                    groups[id].Add(ss);
                 }
 
-                foreach (KeyValuePair<int, List<AlarmDev>> asubelement in dsa)
+                foreach (KeyValuePair<int, List<AlarmDev>> group in groups)
                 {
 
-                    int typedev = asubelement.Key;
-                    List<ActualDataStructure> e2 = Main.ActData.ActDataList(typedev, range);
+                    int devID = group.Key;
+                    List<ActualDataStructure> history = Main.ActData.ActDataList(devID, range);
                     
-                    foreach (AlarmDev pp in asubelement.Value)
+                    foreach (AlarmDev pp in group.Value)
                     {
-                        PointPairList sea = new PointPairList();
-                        if (e2 != null && e2.Count>0)
+                        PointPairList points = new PointPairList();
+                        if (history != null && history.Count>0)
                         {
-                            foreach (ActualDataStructure aaa in e2)
+                            foreach (ActualDataStructure sample in history)
                             {
                                 float f = float.NaN;
-                                InfoDataMB d = KMB.Remoting.Structures.InfoDataMB.GetValue(aaa.ActualData, pp.Data);
+                                InfoDataMB d = KMB.Remoting.Structures.InfoDataMB.GetValue(sample.ActualData, pp.Data);
                                 if (d != null)
                                 {
                                     f = d.ActValue;
                                     if (f != float.NaN)
                                     {
-                                        XDate x = new XDate(aaa.LastUpdateTime.ToUniversalTime());
-                                        sea.Add(x, f);
+                                        XDate x = new XDate(sample.LastUpdateTime.ToUniversalTime());
+                                        points.Add(x, f);
                                     }
                                     else
                                     {
-                                        XDate x = new XDate(aaa.LastUpdateTime.ToUniversalTime());
-                                        sea.Add(x, Double.NaN);
+                                        XDate x = new XDate(sample.LastUpdateTime.ToUniversalTime());
+                                        points.Add(x, Double.NaN);
                                     }
                                 }
                                 else
                                 {
-                                    XDate x = new XDate(aaa.LastUpdateTime.ToUniversalTime());
-                                    sea.Add(x, Double.NaN);
+                                    XDate x = new XDate(sample.LastUpdateTime.ToUniversalTime());
+                                    points.Add(x, Double.NaN);
                                 }
 
                             }
                             // Entries without an identification or notebook trigger a lookup after
                             // this device's curves are built.
-                            if (pp.Notebook == null || pp.Ident == null) xt = true;
+                            if (pp.Notebook == null || pp.Ident == null) missingIdent = true;
                             name = pp.ToString();
                             // The palette grows by Teal once the seventeen fixed colours are used
                             // up.
@@ -1522,13 +1522,13 @@ namespace EOnlineGadgets.eplug
                             {
                                 clr.Add(Color.Teal);
                             }
-                            myPane.AddCurve(name, sea, clr[clrC++], SymbolType.None);
+                            myPane.AddCurve(name, points, clr[clrC++], SymbolType.None);
                         }
                     }
-                    if (xt)
+                    if (missingIdent)
                     {
-                        SetIdentAndNotebook(typedev);
-                        xt = false;
+                        SetIdentAndNotebook(devID);
+                        missingIdent = false;
                     }
                 }
 
@@ -1617,15 +1617,15 @@ namespace EOnlineGadgets.eplug
 
                         string str = string.Format("Act {0} - {1}", type + 1, rangeText);
                         using (Font fn = new Font("Arial", 0.3f))
-                        using (Graphics aaaaxx = Graphics.FromImage(GraphDataArray[type]))
+                        using (Graphics captionGraphics = Graphics.FromImage(GraphDataArray[type]))
                         using (SolidBrush SB = new SolidBrush(lns2))
                         {
                             #region Nastaveni + Text Osa X
 
                             // A 270-degree rotation turns the caption vertical along the right
                             // edge. The X offset centres it on the height.
-                            aaaaxx.RotateTransform(270);
-                            aaaaxx.DrawString(str, fn, SB,
+                            captionGraphics.RotateTransform(270);
+                            captionGraphics.DrawString(str, fn, SB,
                                     -(height / 2) - (MeasureString(str, fn).Width * (1 / fn.Size) / 2),
                                     width - 12
                                     );
@@ -1673,26 +1673,26 @@ namespace EOnlineGadgets.eplug
             if (GraphConfigDB != null)
             {
                 Dictionary<String, int> ranges = new Dictionary<String, int>();
-                Dictionary<String, MnameObject> lns = new Dictionary<String, MnameObject>();
+                Dictionary<String, MnameObject> mnameObjects = new Dictionary<String, MnameObject>();
                 Dictionary<String, ToDB> dbn = new Dictionary<string, ToDB>();
                 foreach (Gadget_GraphConfigDB key in GraphConfigDB)
                 {
                     if (key == null) continue;
                     if (key.List == null) continue;
-                    foreach (Gadget_GraphConfigDB_Descr ktg in key.List)
+                    foreach (Gadget_GraphConfigDB_Descr descr in key.List)
                     {
-                        if (ktg == null) continue;
+                        if (descr == null) continue;
                         // The source key joins the database description and the measurement
                         // object. Set uses the same joined text to decide which cached data
                         // sources to drop.
-                        String Name = ktg.DB.ToString() + ktg.MnameObject.ToString();
+                        String Name = descr.DB.ToString() + descr.MnameObject.ToString();
                         if (!ranges.ContainsKey(Name))
                         {
                             // Int32.MinValue lets the first range win. After that, each source key
                             // keeps the largest range asked for by any graph, so one query covers
                             // every graph on that source.
                             ranges.Add(Name, Int32.MinValue);
-                            lns.Add(Name, null);
+                            mnameObjects.Add(Name, null);
                             dbn.Add(Name, null);
                             if (!iDS.ContainsKey(Name))
                                 iDS.Add(Name, null);
@@ -1700,8 +1700,8 @@ namespace EOnlineGadgets.eplug
                         if (key.Range > ranges[Name])
                         {
                             ranges[Name] = key.Range;
-                            lns[Name] = ktg.MnameObject;
-                            dbn[Name] = new ToDB(ktg.DB.SQLServerName, ktg.DB.DBName, ktg.DB.UserID, ktg.DB.PasswordD);
+                            mnameObjects[Name] = descr.MnameObject;
+                            dbn[Name] = new ToDB(descr.DB.SQLServerName, descr.DB.DBName, descr.DB.UserID, descr.DB.PasswordD);
                         }
 
                     }
@@ -1714,8 +1714,8 @@ namespace EOnlineGadgets.eplug
                     {
                         if (!dbn.ContainsKey(key.Key)) continue;
                         if (dbn[key.Key] == null) continue;
-                        if (!lns.ContainsKey(key.Key)) continue;
-                        if (lns[key.Key] == null) continue;
+                        if (!mnameObjects.ContainsKey(key.Key)) continue;
+                        if (mnameObjects[key.Key] == null) continue;
 
                         DBDataSource ids = null;
                         // A data source and its session are created once per key and then reused
@@ -1724,9 +1724,9 @@ namespace EOnlineGadgets.eplug
                         if (iDS[key.Key] == null)
                         {
                             EDownloadResul res = EDownloadResul.otherError;
-                            Session az = ENVIS.Business.ServiceBll.serviceBll.CreateSession(dbn[key.Key].SQLServerName, dbn[key.Key].DBName, dbn[key.Key].UserID, dbn[key.Key].PasswordD, ref res);
+                            Session session = ENVIS.Business.ServiceBll.serviceBll.CreateSession(dbn[key.Key].SQLServerName, dbn[key.Key].DBName, dbn[key.Key].UserID, dbn[key.Key].PasswordD, ref res);
 
-                            ids = new DBDataSource(az);
+                            ids = new DBDataSource(session);
                             ids.Init(null);
                             iDS[key.Key] = ids;
                         }
@@ -1736,37 +1736,37 @@ namespace EOnlineGadgets.eplug
                         SmpObjectDB[] elements = Main.MyGetObjects(ids.DefaultSession);
                         if (elements == null) continue;
 
-                        SmpObjectDB somevar = null;
-                        SmpMeasNameDB[] somearray = null;
-                        SmpMeasNameDB niceman = null;
+                        SmpObjectDB measObject = null;
+                        SmpMeasNameDB[] measurements = null;
+                        SmpMeasNameDB measurement = null;
                         foreach (SmpObjectDB element in elements)
                         {
                             if (!string.IsNullOrEmpty(element.objekt))
-                                if (element.objekt == lns[key.Key].Object)
+                                if (element.objekt == mnameObjects[key.Key].Object)
                                 {
-                                    somevar = element;
-                                    somearray = ids.GetRecords(somevar);
-                                    if (somearray != null)
-                                        foreach (SmpMeasNameDB man in somearray)
+                                    measObject = element;
+                                    measurements = ids.GetRecords(measObject);
+                                    if (measurements != null)
+                                        foreach (SmpMeasNameDB man in measurements)
                                         {
-                                            if (man.measName == lns[key.Key].MName)
+                                            if (man.measName == mnameObjects[key.Key].MName)
                                             {
                                                 // A record with no identification on either side
                                                 // matches on name alone. Otherwise the device
                                                 // number, address and hardware version must all be
                                                 // equal.
-                                                if (man.identifyDB == null || lns[key.Key].SmpIdentify == null)
+                                                if (man.identifyDB == null || mnameObjects[key.Key].SmpIdentify == null)
                                                 {
-                                                    niceman = man;
+                                                    measurement = man;
                                                     break;
                                                 }
                                                 else if (
-                                                    man.identifyDB.DeviceNo == lns[key.Key].SmpIdentify.DeviceNo &&
-                                                    man.identifyDB.DeviceAddr == lns[key.Key].SmpIdentify.DeviceAddr &&
-                                                    man.identifyDB.HardwareVersion == lns[key.Key].SmpIdentify.HardwareVersion
+                                                    man.identifyDB.DeviceNo == mnameObjects[key.Key].SmpIdentify.DeviceNo &&
+                                                    man.identifyDB.DeviceAddr == mnameObjects[key.Key].SmpIdentify.DeviceAddr &&
+                                                    man.identifyDB.HardwareVersion == mnameObjects[key.Key].SmpIdentify.HardwareVersion
                                                     )
                                                 {
-                                                    niceman = man;
+                                                    measurement = man;
                                                     break;
                                                 }
                                             }
@@ -1774,12 +1774,12 @@ namespace EOnlineGadgets.eplug
                                 }
                         }
 
-                        if (niceman == null) continue;
+                        if (measurement == null) continue;
 
 
-                        ArchDescriptionDB archDescr = GetArchiveDescription(niceman.identifyDB);
+                        ArchDescriptionDB archDescr = GetArchiveDescription(measurement.identifyDB);
 
-                        String Name = dbn[key.Key].ToString() + lns[key.Key].ToString();
+                        String Name = dbn[key.Key].ToString() + mnameObjects[key.Key].ToString();
                         if (!dataDB.ContainsKey(Name))
                         {
                             if (ArchiveInfodataDB.ContainsKey(Name)) ArchiveInfodataDB.Remove(Name);
@@ -1789,7 +1789,7 @@ namespace EOnlineGadgets.eplug
 
                         //load archive
                         RowCollection collOfElements =
-                                            ids.GetRows(niceman, archDescr,
+                                            ids.GetRows(measurement, archDescr,
                                             new DateRange(DateTime.Now.AddMinutes(-key.Value).ToUniversalTime(), DateTime.Now.ToUniversalTime()),
                                             ids.DefaultSession,
                                             0,
@@ -1806,7 +1806,7 @@ namespace EOnlineGadgets.eplug
                         // rows from 150 to 1200.
                         if (key.Value > 1440 * 60)
                             nextrecinterval = 20 * 60;
-                        bool xr = false;
+                        bool periodSet = false;
                         foreach (KmbStructure tmp in collOfElements)
                         {
                             // Thins the archive rows. The post-increment compares the old count,
@@ -1816,7 +1816,7 @@ namespace EOnlineGadgets.eplug
                             // its record period then sets the real step.
                             if (mincount++ * interval >= nextrecinterval)
                             {
-                                if (!xr)
+                                if (!periodSet)
                                 {
                                     #region # Nastaveni delky archivace
                                     interval = tmp.GetRecordPeriod();
@@ -1832,7 +1832,7 @@ namespace EOnlineGadgets.eplug
                                         else interval = interval == 1 ? 600 : interval;
                                     }
                                     #endregion
-                                    xr = true;
+                                    periodSet = true;
                                 }
                                 tagColl.BaseAdd(tmp);
                                 mincount = 1;
@@ -1841,9 +1841,9 @@ namespace EOnlineGadgets.eplug
                         dataDB[Name] = tagColl;
                         ArchiveInfodataDB[Name] = archDescr;
 
-                        niceman = null;
-                        somearray = null;
-                        somevar = null;
+                        measurement = null;
+                        measurements = null;
+                        measObject = null;
                         archDescr = null;
                     }
                     catch (Exception ex)
@@ -1852,7 +1852,7 @@ namespace EOnlineGadgets.eplug
                     }
                 }
                 dbn.Clear();
-                lns.Clear();
+                mnameObjects.Clear();
                 ranges.Clear();
             }
         }
@@ -1886,9 +1886,9 @@ namespace EOnlineGadgets.eplug
             {
                 if (dataDB != null)
                 {
-                    foreach (KeyValuePair<String, XPBaseCollection> asubelement in dataDB)
-                        if(asubelement.Value!=null)
-                        asubelement.Value.Dispose();
+                    foreach (KeyValuePair<String, XPBaseCollection> entry in dataDB)
+                        if(entry.Value!=null)
+                        entry.Value.Dispose();
 
                     dataDB.Clear(); 
                     ArchiveInfodataDB.Clear();
@@ -1959,30 +1959,30 @@ namespace EOnlineGadgets.eplug
             {
 
                 GraphPane myPane = new GraphPane(new RectangleF(0, 0, width, height), "", "", "");
-                PointPairList mddd = null;
+                PointPairList points = null;
 
                 int clrC = 0;
-                Dictionary<ToDB, List<Gadget_GraphConfigDB_Descr>> dsa = new Dictionary<ToDB, List<Gadget_GraphConfigDB_Descr>>();
+                Dictionary<ToDB, List<Gadget_GraphConfigDB_Descr>> groups = new Dictionary<ToDB, List<Gadget_GraphConfigDB_Descr>>();
                 foreach (Gadget_GraphConfigDB_Descr ss in alarmdev)
                 {
-                    if (!dsa.ContainsKey(ss.DB))
-                        dsa.Add(ss.DB, new List<Gadget_GraphConfigDB_Descr>());
-                    dsa[ss.DB].Add(ss);
+                    if (!groups.ContainsKey(ss.DB))
+                        groups.Add(ss.DB, new List<Gadget_GraphConfigDB_Descr>());
+                    groups[ss.DB].Add(ss);
                 }
 
-                foreach (KeyValuePair<ToDB, List<Gadget_GraphConfigDB_Descr>> asubelement in dsa)
+                foreach (KeyValuePair<ToDB, List<Gadget_GraphConfigDB_Descr>> group in groups)
                 {
-                    foreach (Gadget_GraphConfigDB_Descr pp in asubelement.Value)
+                    foreach (Gadget_GraphConfigDB_Descr pp in group.Value)
                     {
-                        mddd = GetDataDB(asubelement.Key, pp.MnameObject, pp.Name, range);
-                        if (mddd != null)
+                        points = GetDataDB(group.Key, pp.MnameObject, pp.Name, range);
+                        if (points != null)
                         {
                             name = pp.ToString();
                             if(clrC>clr.Count -1)
                             {
                                 clr.Add(Color.Teal);
                             }
-                            myPane.AddCurve(name, mddd, clr[clrC++], SymbolType.None);
+                            myPane.AddCurve(name, points, clr[clrC++], SymbolType.None);
                         }
                     }
                 }
@@ -2066,19 +2066,19 @@ namespace EOnlineGadgets.eplug
                             ServiceLog.Debug("ReSetting DB bitmap (2)");
                         }
                         GraphDBDataArray[type] = myPane.GetImage((int)width, (int)height, 2400, true);
-                        if (mddd != null) mddd.Clear();
-                        mddd = null;
+                        if (points != null) points.Clear();
+                        points = null;
                         string rangeText = GetTimeRangeString(range);
 
                         string str = string.Format("DB {0} - {1}", type + 1, rangeText);
                         using (Font fn = new Font("Arial", 0.3f))
-                        using (Graphics aaaaxx = Graphics.FromImage(GraphDBDataArray[type]))
+                        using (Graphics captionGraphics = Graphics.FromImage(GraphDBDataArray[type]))
                         using (SolidBrush SB = new SolidBrush(lns2))
                         {
                             #region Nastaveni + Text Osa X
 
-                            aaaaxx.RotateTransform(270);
-                            aaaaxx.DrawString(str, fn, SB,
+                            captionGraphics.RotateTransform(270);
+                            captionGraphics.DrawString(str, fn, SB,
                                     -(height / 2) - (MeasureString(str, fn).Width * (1 / fn.Size) / 2),
                                     width - 12
                                     );
@@ -2241,25 +2241,25 @@ namespace EOnlineGadgets.eplug
                 if (mnob == null) return null;
 
 
-                SmpMeasNameDB[] somearray = null;
-                SmpMeasNameDB niceman = null;
+                SmpMeasNameDB[] measurements = null;
+                SmpMeasNameDB measurement = null;
                 SmpObjectDB[] elements = Main.MyGetObjects(DS.DefaultSession);
                 if (elements == null) return null;
 
-                SmpObjectDB somevar = null;
+                SmpObjectDB measObject = null;
 
                 foreach (SmpObjectDB element in elements)
                 {
                     if (!string.IsNullOrEmpty(element.objekt) && element.objekt == mnob.Object)
                     {
-                        somevar = element;
-                        somearray = DS.GetRecords(somevar);
-                        if (somearray == null) return null;
-                        foreach (SmpMeasNameDB man in somearray)
+                        measObject = element;
+                        measurements = DS.GetRecords(measObject);
+                        if (measurements == null) return null;
+                        foreach (SmpMeasNameDB man in measurements)
                         {
                             if (man.measName == mnob.MName)
                             {
-                                niceman = man;
+                                measurement = man;
                                 break;
                             }
                         }
@@ -2267,18 +2267,18 @@ namespace EOnlineGadgets.eplug
                     }
                 }
 
-                if (niceman == null) return null;
+                if (measurement == null) return null;
 
 
                 ArchDescriptionDB archDescr = null;
                 SmpArcConfigDB[] arcConfigArray;
-                arcConfigArray = DS.GetAllArcConfigs(niceman);
+                arcConfigArray = DS.GetAllArcConfigs(measurement);
 
-                archDescr = GetArchiveDescription(niceman.identifyDB);
+                archDescr = GetArchiveDescription(measurement.identifyDB);
                 if (arcConfigArray == null || arcConfigArray.Length <= 0) return null;
 
                 RowCollection collOfElements =
-                        DS.GetRows(niceman, archDescr,
+                        DS.GetRows(measurement, archDescr,
                         new DateRange(DateTime.Now.AddMinutes(-range).ToUniversalTime(), DateTime.Now.ToUniversalTime()),
                         DS.DefaultSession,
                             0,
@@ -2300,42 +2300,42 @@ namespace EOnlineGadgets.eplug
         /// </summary>
         private void AddRows(System.Collections.IEnumerable rows, string Name, PointPairList r)
         {
-            object ee = null;
+            object member = null;
             SmpArchiveMainDB previous = null;
             // This starting value is so large that the first gap can never exceed ten times
             // it.
             Double lastspace = 1.6342664862384688E+307;
             foreach (SmpArchiveMainDB tmp in rows)
             {
-                bool xc = IsSpace(previous, tmp, true, ref lastspace);
-                object var = new object();
+                bool gap = IsSpace(previous, tmp, true, ref lastspace);
+                object value = new object();
                 // Name is expected as "member.submember". The first part selects a member of
                 // the archive record, and the second selects the value inside it.
-                ee = tmp.GetMemberValue(Name.Split('.')[0]);
+                member = tmp.GetMemberValue(Name.Split('.')[0]);
 
-                if (ee is SmpArchiveMainPsumDB)
+                if (member is SmpArchiveMainPsumDB)
                 {
                     if (Name.Split('.')[1] == "p1C")
-                        var = ((SmpArchiveMainPsumDB)ee).p1C;
+                        value = ((SmpArchiveMainPsumDB)member).p1C;
                     else if (Name.Split('.')[1] == "p2C")
-                        var = ((SmpArchiveMainPsumDB)ee).p2C;
+                        value = ((SmpArchiveMainPsumDB)member).p2C;
                     else if (Name.Split('.')[1] == "p3C")
-                        var = ((SmpArchiveMainPsumDB)ee).p3C;
+                        value = ((SmpArchiveMainPsumDB)member).p3C;
                     else if (Name.Split('.')[1] == "p4C")
-                        var = ((SmpArchiveMainPsumDB)ee).p4C;
+                        value = ((SmpArchiveMainPsumDB)member).p4C;
                     else if (Name.Split('.')[1] == "p3PC")
-                        var = ((SmpArchiveMainPsumDB)ee).p3PC;
+                        value = ((SmpArchiveMainPsumDB)member).p3PC;
                 }
-                else if (ee is XPLiteObject)
+                else if (member is XPLiteObject)
                 {
-                    var = ((XPLiteObject)ee).GetMemberValue(Name.Split('.')[1]);
+                    value = ((XPLiteObject)member).GetMemberValue(Name.Split('.')[1]);
                 }
                 // Adds a NaN point at the previous record's time, so the curve breaks across
                 // the gap instead of bridging it.
-                if (xc)
+                if (gap)
                     r.Add(new XDate(((SmpSimonMainDBBase)previous).key.Time), double.NaN);
-                if (var is float)
-                    r.Add(new XDate(tmp.key.Time), (float)var);
+                if (value is float)
+                    r.Add(new XDate(tmp.key.Time), (float)value);
                 previous = tmp;
             }
             previous = null;
