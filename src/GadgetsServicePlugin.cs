@@ -40,7 +40,7 @@ namespace EOnlineGadgets.eplug
 
         private const string urlstringname = "ENVISOnline";
         private string address = string.Format(@"http://localhost:8080/{0}/", urlstringname);
-        private ushort port = (ushort)8080;
+        private ushort port = 8080;
 
         private System.Net.HttpListener listener;
         private bool KeepListening;
