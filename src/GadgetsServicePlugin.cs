@@ -1211,15 +1211,7 @@ namespace EOnlineGadgets.eplug
 
                     bool paintBackground = true;
 
-                    Dictionary<int, List<AlarmDev>> groups = new Dictionary<int, List<AlarmDev>>();
-                    foreach (AlarmDev ss in alarmdev)
-                    {
-                        int id= ss.DevID;
-                        if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
-                        if (!groups.ContainsKey(id))
-                            groups.Add(id, new List<AlarmDev>());
-                        groups[id].Add(ss);
-                    }
+                    Dictionary<int, List<AlarmDev>> groups = GroupByDevice(alarmdev);
 
                     foreach (KeyValuePair<int, List<AlarmDev>> group in groups)
                     {
@@ -1380,6 +1372,22 @@ namespace EOnlineGadgets.eplug
             }
 
         }
+        /// <summary>
+        /// The entries by device; an entry with device ID 0 counts for the device of its URL.
+        /// </summary>
+        private Dictionary<int, List<AlarmDev>> GroupByDevice(List<AlarmDev> alarmdev)
+        {
+            Dictionary<int, List<AlarmDev>> groups = new Dictionary<int, List<AlarmDev>>();
+            foreach (AlarmDev ss in alarmdev)
+            {
+                int id = ss.DevID;
+                if (id == 0) id = Main.DevList.GetDevID(ss.DevUrl);
+                if (!groups.ContainsKey(id))
+                    groups.Add(id, new List<AlarmDev>());
+                groups[id].Add(ss);
+            }
+            return groups;
+        }
         private void SetIdentAndNotebook(int id)
         {
             AvailableDevice DS = null;
@@ -1466,15 +1474,7 @@ namespace EOnlineGadgets.eplug
                 bool missingIdent = false;
 
                 
-                Dictionary<int, List<AlarmDev>> groups = new Dictionary<int, List<AlarmDev>>();
-                foreach(AlarmDev ss in alarmdev)
-                {
-                    int id= ss.DevID;
-                    if(id==0) id=  Main.DevList.GetDevID(ss.DevUrl);
-                    if (!groups.ContainsKey(id))
-                        groups.Add(id, new List<AlarmDev>());
-                    groups[id].Add(ss);
-                }
+                Dictionary<int, List<AlarmDev>> groups = GroupByDevice(alarmdev);
 
                 foreach (KeyValuePair<int, List<AlarmDev>> group in groups)
                 {
